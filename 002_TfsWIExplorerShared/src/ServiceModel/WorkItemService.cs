@@ -6,7 +6,6 @@ using System.Xml.Serialization;
 using System.Net;
 using Microsoft.TeamFoundation.WorkItemTracking.Client;
 using Microsoft.TeamFoundation.Client;
-using Microsoft.TeamFoundation.Server;
 using TfsWIExplorer.Shared.ObjectModel;
 using TfsProject = TfsWIExplorer.Shared.ObjectModel.TfsProject;
 using WorkItem = TfsWIExplorer.Shared.ObjectModel.WorkItem;
