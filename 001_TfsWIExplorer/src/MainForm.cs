@@ -912,7 +912,7 @@ namespace TfsWIExplorer
 
             // A version conflict is reported only for a save. The work item shown is then still
             // the one with the local edits.
-            if (saveChanges && syncResult == WorkItemSyncResult.ConflictVersionChanged)
+            if (saveChanges && syncResult == WorkItemSyncResult.Conflict)
             {
                 MessageBox.Show(this, "There was a version conflict between the local work item version and the server work item version.\nPlease refresh the work item which will discard your local changes, reapply the work item edits, and attempt to save again.", "TFS Work Item Explorer", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
             }
