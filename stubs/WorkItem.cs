@@ -64,8 +64,6 @@ namespace Microsoft.TeamFoundation.WorkItemTracking.Client
         {
             if (!Fields.Any(f => !Equals(f.Value, f.OriginalValue)))
                 return;
-            if (!IsValid())
-                throw new InvalidOperationException("Work item " + Id + " is not valid.");
 
             _store.Save(this);
             foreach (Field field in Fields)

@@ -47,7 +47,7 @@ namespace Microsoft.TeamFoundation.WorkItemTracking.Client
         {
             XDocument document = Load();
             XElement element = FindWorkItemElement(document, workItem.Id);
-            if (ReadValue(element, workItem.Fields["System.Rev"].FieldDefinition) as int? != workItem.Rev)
+            if ((int)element.Attribute("System.Rev") != workItem.Rev)
                 throw new InvalidOperationException("Work item " + workItem.Id + " was changed by another user.");
 
             workItem.Fields["System.Rev"].Value = workItem.Rev + 1;
@@ -76,10 +76,9 @@ namespace Microsoft.TeamFoundation.WorkItemTracking.Client
             return definitions;
         }
 
-        private XElement FindWorkItemElement(XDocument document, int id)
+        private static XElement FindWorkItemElement(XDocument document, int id)
         {
-            FieldDefinition idDefinition = ReadFieldDefinitions(document)["System.Id"];
-            XElement element = document.Root.Elements("workitem").FirstOrDefault(e => ReadValue(e, idDefinition) as int? == id);
+            XElement element = document.Root.Elements("workitem").FirstOrDefault(e => (int)e.Attribute("System.Id") == id);
             if (element == null)
                 throw new InvalidOperationException("Work item " + id + " does not exist.");
             return element;
