@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
 using TfsWIExplorer.Shared.ObjectModel;
 using TfsWIExplorer.Shared.ServiceModel;
@@ -42,6 +43,31 @@ namespace TfsWIExplorer.Tests
             ((TfsServer)server.Tag).HostName = "renamed";
             mainForm.Close();
             Assert.Equal("renamed", Assert.Single(new WorkItemService().LoadTfsConfiguration().Servers).HostName);
+        }
+
+        [Fact]
+        public void ExecuteQueryListsTheResultsAndAFailedQueryLeavesTheToolbarEnabled()
+        {
+            SaveConfiguration(TemplateFile);
+            MainForm mainForm = new MainForm();
+            TreeView tree = ShowMainForm(mainForm);
+            tree.SelectedNode = tree.Nodes[0].Nodes[0].Nodes[0].Nodes[0];
+            ToolStripMenuItem executeQuery = (ToolStripMenuItem)typeof(MainForm).GetField("mnuExecuteQuery", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(mainForm);
+
+            executeQuery.PerformClick();
+            Assert.Equal(new[] { "Checkout button does nothing - 1", "Show the basket total with tax - 2" }, tree.SelectedNode.Nodes.Cast<TreeNode>().Select(n => n.Text));
+
+            // The server goes away; the failure's message box is closed as soon as it shows.
+            File.Delete(ServerFile);
+            Timer closer = new Timer { Interval = 100 };
+            closer.Tick += (s, e) => { foreach (Form form in Application.OpenForms.Cast<Form>().Where(f => !(f is BackgroundTaskForm) && f != mainForm).ToList()) form.Close(); };
+            closer.Start();
+            executeQuery.PerformClick();
+            closer.Dispose();
+
+            Assert.Empty(tree.SelectedNode.Nodes);
+            Assert.True(((ToolStrip)mainForm.Controls.Find("toolStripMain", true).Single()).Items["btnReloadConfiguration"].Enabled);
+            mainForm.Close();
         }
 
         [Fact]

@@ -843,9 +843,13 @@ namespace TfsWIExplorer
             BackgroundTaskForm.Show(this, "Executing work item query against Team Foundation Server...", amiEx, null, out results);
 
             tvWorkItems.BeginUpdate();
-            // A null workItems, for example after the task failed, makes this call throw.
-            ClearAndAddWorkItemsFromQueryToTreeView(node, query, workItems);
-            node.Expand();
+            // workItems stays null when the task failed, whose message the user has seen; the
+            // node is then left empty.
+            if (null != workItems)
+            {
+                ClearAndAddWorkItemsFromQueryToTreeView(node, query, workItems);
+                node.Expand();
+            }
             tvWorkItems.EndUpdate();
 
             _inAsyncOperation = false;
