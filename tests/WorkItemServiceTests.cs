@@ -87,10 +87,13 @@ namespace TfsWIExplorer.Tests
             Dictionary<string, object> parent = new Dictionary<string, object> { { "Assigned To", "alice" }, { "ID", 1 } };
             WorkItem[] others = _service.ExecuteQuery(_server, Webshop, SampleQuery(0).Queries[0], new[] { parent }, NoChoices);
             WorkItem[] active = _service.ExecuteQuery(_server, Webshop, SampleQuery(1), NoFields, new Dictionary<string, object> { { "State", "Active" } });
+            Query bothDepths = new Query { Execute = "SELECT [System.Id] FROM WorkItems WHERE [System.State] = ${1::State} OR [System.State] = ${2::State} ORDER BY [System.Id]" };
+            Dictionary<string, object>[] twoStates = { new Dictionary<string, object> { { "State", "Resolved" } }, new Dictionary<string, object> { { "State", "Closed" } } };
 
             Assert.Equal(new[] { 1, 2 }, mine.Select(w => w.ID));
             Assert.Equal(new[] { 2, 5 }, others.Select(w => w.ID));
             Assert.Equal(new[] { "Checkout button does nothing", "Search finds discontinued products" }, active.Select(w => w.Title));
+            Assert.Equal(new[] { 2, 5 }, _service.ExecuteQuery(_server, Webshop, bothDepths, twoStates, NoChoices).Select(w => w.ID));
         }
 
         [Fact]

@@ -246,7 +246,7 @@ namespace TfsWIExplorer.Shared.ServiceModel
 
             // Three placeholder forms are recognised: ${::name} for global values, ${n::name} for
             // the n-th entry of fields, and ${?::name} for user choices. Each becomes @name with
-            // spaces removed.
+            // spaces removed, a depth one @name_n so that each depth keeps its own value.
             MatchCollection matches = Regex.Matches(query.Execute, @"\$\{::([a-zA-Z0-9]+)\}");
             if (matches != null)
             {
@@ -261,9 +261,8 @@ namespace TfsWIExplorer.Shared.ServiceModel
                         throw new InvalidOperationException("Parameter name unknown: " + name + ".");
 
                     object value = globalParameters[name];
-                    // Only the first occurrence of a name is kept, so a name used by two
-                    // placeholder kinds takes the value of the kind scanned first: global, then
-                    // depth, then choice.
+                    // Only the first occurrence of a name is kept, so a name used both as a
+                    // global and as a choice takes the global value.
                     if (!queryParameters.ContainsKey(name.Replace(" ", "")))
                         queryParameters.Add(name.Replace(" ", ""), value);
                 }
@@ -294,8 +293,8 @@ namespace TfsWIExplorer.Shared.ServiceModel
                         throw new InvalidOperationException("Parameter name unknown: " + name + ".");
 
                     object value = parameters[name];
-                    if (!queryParameters.ContainsKey(name.Replace(" ", "")))
-                        queryParameters.Add(name.Replace(" ", ""), value);
+                    if (!queryParameters.ContainsKey(name.Replace(" ", "") + "_" + match.Groups[1].Value))
+                        queryParameters.Add(name.Replace(" ", "") + "_" + match.Groups[1].Value, value);
                 }
             }
 
@@ -322,14 +321,14 @@ namespace TfsWIExplorer.Shared.ServiceModel
             string queryExecute = query.Execute;
             // Substitution runs after all values are collected so every @name in the query text
             // has a matching entry in queryParameters. For example "${1::Assigned To}" becomes
-            // "@AssignedTo".
+            // "@AssignedTo_1".
             queryExecute = Regex.Replace(queryExecute, @"\$\{::([a-zA-Z0-9]+)\}", (m) =>
             {
                 return "@" + m.Groups[1].Value.Replace(" ", "");
             });
             queryExecute = Regex.Replace(queryExecute, @"\$\{([0-9]+)::([a-zA-Z0-9 \._]+)\}", (m) =>
             {
-                return "@" + m.Groups[2].Value.Replace(" ", "");
+                return "@" + m.Groups[2].Value.Replace(" ", "") + "_" + m.Groups[1].Value;
             });
             queryExecute = Regex.Replace(queryExecute, @"\$\{\?::([a-zA-Z0-9 \._]+)\}", (m) =>
             {
@@ -452,9 +451,6 @@ namespace TfsWIExplorer.Shared.ServiceModel
                 }
                 workItem.WorkItemLinks.Add(item);
             }
-
-            // save
-            tfsWorkItem.Save();
         }
 
         /// <summary>
@@ -490,11 +486,10 @@ namespace TfsWIExplorer.Shared.ServiceModel
                 return new TfsConfiguration();
 
             // deserialize TFS configuration
-            var fileStream = new FileStream(TfsConfigPath, FileMode.Open, FileAccess.Read, FileShare.None);
+            TfsConfiguration tfsConfiguration;
             var xmlSerializer = new XmlSerializer(typeof(TfsConfiguration));
-            var tfsConfiguration = (TfsConfiguration)xmlSerializer.Deserialize(fileStream);
-            fileStream.Dispose();
-            fileStream = null;
+            using (var fileStream = new FileStream(TfsConfigPath, FileMode.Open, FileAccess.Read, FileShare.None))
+                tfsConfiguration = (TfsConfiguration)xmlSerializer.Deserialize(fileStream);
             return tfsConfiguration;
         }
 
