@@ -200,7 +200,7 @@ namespace TfsWIExplorer
             this.mnuRefreshWorkItem,
             this.mnuSaveWorkItem,
             this.mnuWorkItemLinksAndAttachments});
-            this.mnuCtxWorkItem.Name = "ctxMnuLinks";
+            this.mnuCtxWorkItem.Name = "mnuCtxWorkItem";
             this.mnuCtxWorkItem.Size = new System.Drawing.Size(206, 92);
             // 
             // mnuRefreshWorkItem
@@ -271,7 +271,7 @@ namespace TfsWIExplorer
             // 
             this.mnuCtxQuery.Items.AddRange(new System.Windows.Forms.ToolStripItem[] {
             this.mnuExecuteQuery});
-            this.mnuCtxQuery.Name = "ctxMnuLinks";
+            this.mnuCtxQuery.Name = "mnuCtxQuery";
             this.mnuCtxQuery.Size = new System.Drawing.Size(158, 26);
             // 
             // mnuExecuteQuery
@@ -384,7 +384,7 @@ namespace TfsWIExplorer
 
         private void mnuExecuteQuery_Click(object sender, EventArgs e)
         {
-            ActionExecuteWorkItemQery();
+            ActionExecuteWorkItemQuery();
         }
 
         private void mnuWorkItemLinksAndAttachments_Click(object sender, EventArgs e)
@@ -410,7 +410,7 @@ namespace TfsWIExplorer
         {
             Text = "TFS Work Item Explorer";
             lblCopyright.Text = string.Format("{0} v{1}; ©2007 R. K. Harlow; Distributed under the zlib/libpng license.", "TFS Work Item Explorer", Assembly.GetExecutingAssembly().GetName().Version.ToString());
-            SetToobarState();
+            SetToolbarState();
            LoadConfiguration();
         }
 
@@ -499,7 +499,7 @@ namespace TfsWIExplorer
                 // Template and placeholder nodes get no context menu.
                 tvWorkItems.ContextMenuStrip = null;
             }
-            SetToobarState();
+            SetToolbarState();
         }
 
         private void ActionPropertyValueChanged()
@@ -535,7 +535,7 @@ namespace TfsWIExplorer
             _tfsConfiguration.Servers.Remove(selectedTag as TfsServer);
             // The grid is cleared because it may still hold the removed server's properties.
             pgNode.SelectedObject = null;
-            SetToobarState();
+            SetToolbarState();
         }
 
         private void ActionRemoveProject()
@@ -570,7 +570,7 @@ namespace TfsWIExplorer
             // The tree node is already gone at this point. If the server lookup throws, the tree
             // and the configuration no longer agree until a reload.
             server.Projects.Remove(selectedTag as TfsProject);
-            SetToobarState();
+            SetToolbarState();
         }
 
         /// <summary>
@@ -583,7 +583,7 @@ namespace TfsWIExplorer
             pgNode.SelectedObject = null;
             UnloadConfiguration();
             LoadConfiguration();
-            SetToobarState();
+            SetToolbarState();
         }
 
         /// <summary>
@@ -630,7 +630,7 @@ namespace TfsWIExplorer
             tfsServerForm.Dispose();
             tfsServerForm = null;
 
-            SetToobarState();
+            SetToolbarState();
         }
 
         /// <summary>
@@ -655,7 +655,7 @@ namespace TfsWIExplorer
             // _inAsyncOperation disables the toolbar while the background task runs. It is reset
             // on every path that exits after being set.
             _inAsyncOperation = true;
-            SetToobarState();
+            SetToolbarState();
             object results;
             BackgroundTaskForm.Show(this, "Retrieving a list of Team Foundation Projects from the specified Team Foundation Server...", new AsyncMethodInvocation(parameter =>
                                                                                                                                                                      {
@@ -664,14 +664,14 @@ namespace TfsWIExplorer
                                                                                                                                                                      }
                                                    ), null, out results);
             _inAsyncOperation = false;
-            SetToobarState();
+            SetToolbarState();
 
             // A null result covers a failure inside the task as well as an empty list. Either way
             // the user is told that nothing was retrieved.
             if ((null == tfsProjects) || (0 == tfsProjects.Length))
             {
                 MessageBox.Show(this, "No Team Foundation Projects were retrieved from the specified Team Foundation Server.", "TFS Work Item Explorer", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
-                SetToobarState();
+                SetToolbarState();
                 return;
             }
 
@@ -734,7 +734,7 @@ namespace TfsWIExplorer
             tfsProjectForm.Dispose();
             tfsProjectForm = null;
 
-            SetToobarState();
+            SetToolbarState();
         }
 
         private void ActionViewWorkItemLinksAndAttachments()
@@ -768,7 +768,7 @@ namespace TfsWIExplorer
         /// field values of every work item above the node. The old results are cleared before
         /// either step runs.
         /// </summary>
-        private void ActionExecuteWorkItemQery()
+        private void ActionExecuteWorkItemQuery()
         {
             object tag = MainForm.GetSelectedTagAtGeneration(tvWorkItems.SelectedNode, 0);
 
@@ -786,7 +786,7 @@ namespace TfsWIExplorer
             tvWorkItems.EndUpdate();
 
             _inAsyncOperation = true;
-            SetToobarState();
+            SetToolbarState();
 
             // The tree is always server > project > template > query > work item..., so the root
             // is the server and the root's child is the project. These casts depend on that
@@ -812,7 +812,7 @@ namespace TfsWIExplorer
             {
                 QueryParameterEntryForm queryParamEntryForm = new QueryParameterEntryForm();
 
-                queryParamEntryForm.WorkitemFields = workItemFields;
+                queryParamEntryForm.WorkItemFields = workItemFields;
 
                 result = queryParamEntryForm.ShowDialog(this);
 
@@ -823,7 +823,7 @@ namespace TfsWIExplorer
                 if (DialogResult.Cancel == result)
                 {
                     _inAsyncOperation = false;
-                    SetToobarState();
+                    SetToolbarState();
                     return;
                 }
 
@@ -853,7 +853,7 @@ namespace TfsWIExplorer
             tvWorkItems.EndUpdate();
 
             _inAsyncOperation = false;
-            SetToobarState();
+            SetToolbarState();
         }
 
         /// <summary>
@@ -885,7 +885,7 @@ namespace TfsWIExplorer
             WorkItemSyncResult syncResult = WorkItemSyncResult.Success;
 
             _inAsyncOperation = true;
-            SetToobarState();
+            SetToolbarState();
 
             TfsServer tfsServer = (TfsServer)GetSelectedTagAtGeneration(node, GetBranchGenerationCount(node) - 1);
             TfsProject tfsProject = (TfsProject)GetSelectedTagAtGeneration(node, GetBranchGenerationCount(node) - 2);
@@ -912,7 +912,7 @@ namespace TfsWIExplorer
             node.Text = String.Format("{1} - {0}", workItem.ID, workItem.Title);
 
             _inAsyncOperation = false;
-            SetToobarState();
+            SetToolbarState();
 
             // A version conflict is reported only for a save. The work item shown is then still
             // the one with the local edits.
@@ -984,7 +984,7 @@ namespace TfsWIExplorer
         /// Recomputes which toolbar buttons are enabled. Everything is disabled during a background
         /// task, and adding a project further requires a server node to be selected.
         /// </summary>
-        private void SetToobarState()
+        private void SetToolbarState()
         {
             object selectedTag = MainForm.GetSelectedTagAtGeneration(tvWorkItems.SelectedNode, 0);
 

@@ -14,7 +14,7 @@ namespace TfsWIExplorer
         private Button btnOK;
         private Button btnCancel;
 
-        private WorkItemField[] _workitemFields;
+        private WorkItemField[] _workItemFields;
 
         private void InitializeComponent()
         {
@@ -84,10 +84,10 @@ namespace TfsWIExplorer
             InitializeComponent();
         }
 
-        public WorkItemField[] WorkitemFields
+        public WorkItemField[] WorkItemFields
         {
-            get { return _workitemFields; }
-            set { _workitemFields = value; }
+            get { return _workItemFields; }
+            set { _workItemFields = value; }
         }
 
         #region EVENT HANDLERS
@@ -103,7 +103,7 @@ namespace TfsWIExplorer
 
         private void ActionLoad()
         {
-            pgParameters.SelectedObject = WorkItem.GetCustomPropertyContainer(_workitemFields);
+            pgParameters.SelectedObject = WorkItem.GetCustomPropertyContainer(_workItemFields);
         }
 
         #endregion
