@@ -564,7 +564,7 @@ namespace TfsWIExplorer
             TfsServer server = TfsServer.FindServer(_tfsConfiguration.Servers.ToArray(), serverUrl);
             if (null == server)
             {
-                throw new InvalidOperationException("Server not found in user settings: " + (selectedTag as TfsProject).ServerUrl.ToString());
+                throw new InvalidOperationException("Server not found in user settings: " + (selectedTag as TfsProject).ServerUrl);
             }
 
             // The tree node is already gone at this point. If the server lookup throws, the tree
@@ -698,7 +698,7 @@ namespace TfsWIExplorer
                         }
                         else
                         {
-                            (selectedTag as TfsServer).Projects.Add(p);
+                            tfsServer.Projects.Add(p);
 
                             TreeNode tn = AppendTfsProjectToTreeView(tvWorkItems.SelectedNode, p);
 
@@ -943,8 +943,8 @@ namespace TfsWIExplorer
                 return null;
             }
 
-            // Example: on a work item node at depth 4 (server, project, template, query, work item
-            // is depth 5), generation 4 lands on the server node.
+            // Example: on a work item node (server, project, template, query, work item), generation
+            // 4 lands on the server node.
             for (int currentGeneration = 0; currentGeneration < generationZeroBased; currentGeneration++)
             {
                 if (tnCurrent != null)
@@ -1020,7 +1020,7 @@ namespace TfsWIExplorer
         {
             _service.SaveTfsConfiguration(_tfsConfiguration);
             _tfsConfiguration = null;
-            ((IDisposable)_service).Dispose();
+            _service.Dispose();
             _service = null;
         }
 

@@ -1,7 +1,5 @@
 using System;
 using System.ComponentModel;
-using System.Security.Cryptography;
-using System.Xml.Serialization;
 using TfsWIExplorer.Shared.CustomProperties;
 
 namespace TfsWIExplorer.Shared.ObjectModel

@@ -347,8 +347,7 @@ namespace TfsWIExplorer.Shared.ServiceModel
                 viewModelWorkItems.Add(viewModelWorkItem);
             }
 
-            var viewModelWorkItemArray = viewModelWorkItems.ToArray();
-            return viewModelWorkItemArray;
+            return viewModelWorkItems.ToArray();
         }
 
         /// <summary>
